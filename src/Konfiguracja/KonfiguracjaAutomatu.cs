@@ -50,7 +50,7 @@ public sealed class KonfiguracjaAutomatu
     /// </summary>
     [JsonIgnore] public bool UzywaCech => Tryb is TrybPrzydzialu.Cechy or TrybPrzydzialu.Oba;
 
-    [JsonIgnore] public bool UzywaWysylki => Tryb is TrybPrzydzialu.WysylkaAllegro or TrybPrzydzialu.Oba;
+    [JsonIgnore] public bool UzywaWysylki => Tryb is TrybPrzydzialu.Wysylka or TrybPrzydzialu.Oba;
 
     public bool ZapisWlaczony { get; set; }
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using InsERT.Moria.ModelDanych;
 using InsERT.Moria.Sfera;
-using Pbs.Wspolne.Konfiguracja;
+using Velvatix.Wspolne.Konfiguracja;
 using SelloStatusy.Logi;
 
 namespace SelloStatusy.Odczyt;

@@ -1,7 +1,7 @@
 using System.Threading;
 using System.Threading.Tasks;
 using InsERT.Moria.API;
-using Pbs.Wspolne.Konfiguracja;
+using Velvatix.Wspolne.Konfiguracja;
 using SelloStatusy.Konfiguracja;
 using SelloStatusy.Logi;
 

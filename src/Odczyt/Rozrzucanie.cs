@@ -215,7 +215,7 @@ public static class Rozrzucanie
         {
             TrybPrzydzialu.Cechy => "cech towarow",
             TrybPrzydzialu.Wysylka => "sposobu wysylki",
-            _ => k.Kolejnosc == KolejnoscSprawdzenia.WysylkaPotemCechy ? "sposobu wysylki, potem cech towarow" : "cech towarow, potem sposobu wysylki",
+            _ => k.Kolejnosc == KolejnoscWarunkow.WysylkaPotemCechy ? "sposobu wysylki, potem cech towarow" : "cech towarow, potem sposobu wysylki",
         };
 
     /// <summary>Przydział według trybu; przy obu sprawdzeniach decyduje kolejność z konfiguracji.</summary>
@@ -232,7 +232,7 @@ public static class Rozrzucanie
                 return wOddane ?? (Wynik.BezCech, k.StatusBezCechId, opisWysylki);
             default:
                 var (wOddany, opisWysylki2) = OcenWysylke(z, mapaWysylki);
-                if (k.Kolejnosc == KolejnoscSprawdzenia.WysylkaPotemCechy)
+                if (k.Kolejnosc == KolejnoscWarunkow.WysylkaPotemCechy)
                 {
                     // Shipping first: a mapped method decides alone. Otherwise the feature result
                     // is used, with the shipping note prepended to its description.

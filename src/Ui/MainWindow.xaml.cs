@@ -9,8 +9,8 @@ using System.Windows.Media;
 using System.Windows.Navigation;
 using System.Windows.Threading;
 using Microsoft.Data.SqlClient;
-using Pbs.Wspolne.Konfiguracja;
-using Pbs.Wspolne.Licencja;
+using Velvatix.Wspolne.Konfiguracja;
+using Velvatix.Wspolne.Licencja;
 using SelloStatusy.Konfiguracja;
 using SelloStatusy.Logi;
 using SelloStatusy.Odczyt;
@@ -350,7 +350,7 @@ public partial class MainWindow : Window
         var dialog = new Microsoft.Win32.SaveFileDialog
         {
             Title = "Zapisz pakiet diagnostyczny",
-            FileName = Pbs.Wspolne.Diagnostyka.PakietDiagnostyczny.ProponowanaNazwa(),
+            FileName = Velvatix.Wspolne.Diagnostyka.PakietDiagnostyczny.ProponowanaNazwa(),
             DefaultExt = ".zip",
             Filter = "Pakiet diagnostyczny (*.zip)|*.zip",
             InitialDirectory = Directory.Exists(pobrania) ? pobrania
@@ -367,7 +367,7 @@ public partial class MainWindow : Window
         {
             // Progress text comes from the worker thread and is marshalled to the UI with
             // BeginInvoke.
-            await Task.Run(() => Pbs.Wspolne.Diagnostyka.PakietDiagnostyczny.Utworz(sciezka,
+            await Task.Run(() => Velvatix.Wspolne.Diagnostyka.PakietDiagnostyczny.Utworz(sciezka,
                 tekst => Dispatcher.BeginInvoke(() => TxtDiagnostyka.Text = tekst)));
             _ostatniPakiet = sciezka;
             TxtDiagnostyka.Foreground = System.Windows.Media.Brushes.SeaGreen;
@@ -390,7 +390,7 @@ public partial class MainWindow : Window
 
     private void BtnNarzedzieDiag_Click(object sender, RoutedEventArgs e)
     {
-        try { Pbs.Wspolne.Diagnostyka.NarzedzieDiagnostyczne.UruchomOkno(); }
+        try { Velvatix.Wspolne.Diagnostyka.NarzedzieDiagnostyczne.UruchomOkno(); }
         catch (Exception ex)
         {
             TxtDiagnostyka.Foreground = System.Windows.Media.Brushes.Firebrick;
