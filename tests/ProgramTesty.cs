@@ -53,15 +53,13 @@ public class ProgramTesty : BazaTestowa
     }
 
     [Fact]
-    public void DrugiStartOdmowionyPrzezZywyZnacznik()
+    public async Task DrugiStartOdmowionyPrzezZywyZnacznik()
     {
         using var inny = Process.Start(new ProcessStartInfo("sleep", "30"))!;
         PlikJson.Zapisz(InstancjaProgramu.Plik, new InstancjaProgramu { Komputer = Environment.MachineName, Pid = inny.Id });
         try
         {
-            var start = Task.Run(() => Program.Main(["--w-tle"]));
-            Assert.True(start.Wait(TimeSpan.FromSeconds(20)));
-            Assert.Equal(1, start.Result);
+            Assert.Equal(1, await Task.Run(() => Program.Main(["--w-tle"])).WaitAsync(TimeSpan.FromSeconds(20)));
             Assert.Equal(inny.Id, InstancjaProgramu.Wczytaj().Pid);
         }
         finally

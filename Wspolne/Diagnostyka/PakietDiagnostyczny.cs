@@ -1,9 +1,7 @@
 using System.IO.Compression;
 using System.Reflection;
-using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using System.Text.Unicode;
 using Velvatix.Wspolne.Konfiguracja;
 
 namespace Velvatix.Wspolne.Diagnostyka;
@@ -76,6 +74,6 @@ public static class PakietDiagnostyczny
             }
         }
         Maskuj(wezel);
-        return wezel?.ToJsonString(new JsonSerializerOptions { WriteIndented = true, Encoder = JavaScriptEncoder.Create(UnicodeRanges.All) }) ?? "null";
+        return wezel?.ToJsonString(PlikJson.Opcje) ?? "null";
     }
 }

@@ -14,7 +14,7 @@ public sealed record Roznica(string Klucz, string? Stara, string? Nowa);
 /// </summary>
 public static class PlikJson
 {
-    private static readonly JsonSerializerOptions Opcje = new()
+    internal static readonly JsonSerializerOptions Opcje = new()
     {
         WriteIndented = true,
         Encoder = JavaScriptEncoder.Create(UnicodeRanges.All),
