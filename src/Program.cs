@@ -49,6 +49,10 @@ public static class Program
     private static int Polecenie(string polecenie, string[] args)
     {
         string? Wartosc(string nazwa) => args.SkipWhile(a => a != nazwa).Skip(1).FirstOrDefault();
+#if WINDOWS
+        // Konsola, z której uruchomiono program; bez niej (Eksplorator, skrót) wywołanie po prostu zawodzi.
+        AttachConsole(-1);
+#endif
         Dziennik.Wpisano += Console.WriteLine;
         try
         {
@@ -151,6 +155,9 @@ public static class Program
 #if WINDOWS
     [DllImport("kernel32.dll")]
     private static extern bool AllocConsole();
+
+    [DllImport("kernel32.dll")]
+    private static extern bool AttachConsole(int idProcesu);
 
     /// <summary>Okno i ikona w zasobniku; aplikacja kończy się dopiero poleceniem „Zakończ”.</summary>
     private static int Okno(PracaWTle praca, bool wTle)
