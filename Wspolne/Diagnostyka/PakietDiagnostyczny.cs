@@ -3,6 +3,7 @@ using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Velvatix.Wspolne.Konfiguracja;
+using Velvatix.Wspolne.Logi;
 
 namespace Velvatix.Wspolne.Diagnostyka;
 
@@ -31,7 +32,7 @@ public static class PakietDiagnostyczny
         var od = DateTime.Today.AddDays(-DniDziennikow);
         var dzienniki = Directory.Exists(SciezkiDanych.KatalogLogow) ? Directory.GetFiles(SciezkiDanych.KatalogLogow, "*.log") : [];
         foreach (var plik in dzienniki.Where(p => Path.GetFileName(p) == "zmiany_konfiguracji.log"
-            || DateTime.TryParseExact(Path.GetFileNameWithoutExtension(p), "yyyy-MM-dd", null, default, out var dzien) && dzien > od))
+            || DziennikDzienny.Dzien(p) > od))
         {
             // Dziennik bywa właśnie zapisywany.
             using var strumien = new FileStream(plik, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);

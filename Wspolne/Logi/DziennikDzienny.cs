@@ -52,12 +52,16 @@ public sealed class DziennikDzienny
         var granica = DateTime.Today.AddDays(-DniPrzechowywania);
         foreach (var plik in Directory.GetFiles(SciezkiDanych.KatalogLogow, "*.log"))
         {
-            if (DateTime.TryParseExact(Path.GetFileNameWithoutExtension(plik), "yyyy-MM-dd", CultureInfo.InvariantCulture,
-                    DateTimeStyles.None, out var dzien) && dzien < granica)
+            if (Dzien(plik) < granica)
             {
                 try { File.Delete(plik); }
                 catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
             }
         }
     }
+
+    /// <summary>Dzień dziennika dziennego z nazwy pliku; null dla innych plików.</summary>
+    internal static DateTime? Dzien(string plik)
+        => DateTime.TryParseExact(Path.GetFileNameWithoutExtension(plik), "yyyy-MM-dd", CultureInfo.InvariantCulture,
+            DateTimeStyles.None, out var dzien) ? dzien : null;
 }
