@@ -55,6 +55,8 @@ public class KonfiguracjaTesty : TestNaFolderze
         Assert.Equal(new[] { "status źródłowy", "status „Bez dopasowania” (bez cech i bez sposobu wysyłki z mapowania)",
             "cecha-znacznik zamówienia", "mapowanie sposobów wysyłki" }, braki.Select(u => u.Tekst));
         Assert.Equal("nie wskazano: status źródłowy", braki[0].Opis);
+        var polowa = new KonfiguracjaAutomatu { MapowanieWysylki = { new MapowanieWysylki { StatusNazwa = "Kurier" } } };
+        Assert.False(WalidacjaKonfiguracji.MaBledy(WalidacjaKonfiguracji.Sprawdz(polowa)));
         // Przed przebiegiem bez zapisu brak znacznika nie przeszkadza.
         Assert.DoesNotContain(WalidacjaKonfiguracji.Sprawdz(new KonfiguracjaAutomatu(), false),
             u => u.Tekst.StartsWith("cecha-znacznik"));

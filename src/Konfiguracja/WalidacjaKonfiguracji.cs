@@ -20,6 +20,7 @@ public static class WalidacjaKonfiguracji
     public static List<UwagaKonfiguracji> Sprawdz(KonfiguracjaAutomatu k, bool zapis = true)
     {
         var uwagi = new List<UwagaKonfiguracji>();
+        // blad: a gap that only blocks a run; pusto: a contradiction that blocks a save.
         void blad(string t) => uwagi.Add(new UwagaKonfiguracji(t, false));
         void pusto(string t) => uwagi.Add(new UwagaKonfiguracji(t, true));
 
@@ -44,7 +45,7 @@ public static class WalidacjaKonfiguracji
         foreach (var w in k.MapowanieWysylki
             .Where(w => w.MetodyId.Count == 0 || w.StatusId == 0))
         {
-            pusto($"mapowanie wysyłki do statusu „{w.StatusNazwa}” nie ma żadnej metody dostawy albo statusu");
+            blad($"mapowanie wysyłki do statusu „{w.StatusNazwa}” nie ma żadnej metody dostawy albo statusu");
         }
 
         // Status źródłowy jako cel w tej samej konfiguracji — zamówienia krążyłyby w pętli.

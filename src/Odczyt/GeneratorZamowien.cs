@@ -37,7 +37,7 @@ public static class GeneratorZamowien
 
             if (istniejaca == null)
             {
-                var nowa = cechy.Utworz();
+                using var nowa = cechy.Utworz();
                 nowa.Dane.Nazwa = nazwa;
                 if (!Zapisz(nowa, $"cecha asortymentu {nazwa}")) return 2;
                 // Re-read by name after saving so the dictionary holds the stored attribute with
@@ -100,7 +100,7 @@ public static class GeneratorZamowien
         {
             // Load the editable business object by Id. An attribute already present (matched by
             // Id) is skipped, so reruns add no duplicates.
-            var obiekt = asortymenty.Znajdz(a => a.Id == towar.Id);
+            using var obiekt = asortymenty.Znajdz(a => a.Id == towar.Id);
 
             if (obiekt.Dane.Cechy.Any(c => c.Id == cecha.Id))
             {
@@ -177,7 +177,7 @@ public static class GeneratorZamowien
                 continue;
             }
 
-            var zam = zamowienia.Utworz();
+            using var zam = zamowienia.Utworz();
 
             var dane = zam.Dane;
             dane.IdZewnetrzny = idZewnetrzny;

@@ -76,7 +76,7 @@ public static class Rozrzucanie
         var sw = Stopwatch.StartNew();
         foreach (var idZam in id)
         {
-            var z = zamowienia.Znajdz(x => x.Id == idZam);
+            using var z = zamowienia.Znajdz(x => x.Id == idZam);
             string numer = Numer(z.Dane);
             // A marker id of 0 means no marker is configured, so nothing is skipped. Otherwise
             // orders that already carry the marker are counted as skipped and left alone, which
@@ -108,8 +108,8 @@ public static class Rozrzucanie
             z.Dane.Status = statusDocelowy;
             if (oznaczyc)
             {
-                // In an applying run, Waliduj blocks a nonzero marker id that is missing from the
-                // database.
+                // In an applying run, Waliduj blocks a marker id of 0 and one that is missing from
+                // the database.
                 z.Dane.Cechy.Add(cechyZam[k.CechaZnacznikId]);
             }
 
@@ -183,7 +183,7 @@ public static class Rozrzucanie
         var sw = Stopwatch.StartNew();
         foreach (var idZam in id)
         {
-            var z = zamowienia.Znajdz(x => x.Id == idZam);
+            using var z = zamowienia.Znajdz(x => x.Id == idZam);
             var znacznik = z.Dane.Cechy.FirstOrDefault(c => c.Id == k.CechaZnacznikId);
             // Restore only marked orders, or unmarked ones in the two statuses assigned without a
             // marker.

@@ -62,7 +62,7 @@ public static class ZmianyTestowe
                 if (rodzaj == "W")
                 {
                     int idZam = int.Parse(czesci[1]);
-                    var zamowienie = zamowienia.Znajdz(x => x.Id == idZam);
+                    using var zamowienie = zamowienia.Znajdz(x => x.Id == idZam);
                     // An empty or missing field becomes null, so "W;12;;" clears both the method
                     // id and the name.
                     string? metoda = czesci.Length > 2 && czesci[2].Length > 0 ? czesci[2] : null;
@@ -88,7 +88,7 @@ public static class ZmianyTestowe
                 else if (rodzaj == "C+" || rodzaj == "C-")
                 {
                     int idAso = int.Parse(czesci[1]);
-                    var asortyment = asortymenty.Znajdz(x => x.Id == idAso);
+                    using var asortyment = asortymenty.Znajdz(x => x.Id == idAso);
                     int idCechy = int.Parse(czesci[2]);
                     var wAsortymencie = asortyment.Dane.Cechy.FirstOrDefault(c => c.Id == idCechy);
                     // C+ for a feature already present, or C- for one that is absent, does nothing

@@ -112,6 +112,12 @@ public static class SesjaSfery
             uchwyt.Dispose();
             throw new BrakLicencjiException(OpisBleduLicencji(ex), ex);
         }
+        catch
+        {
+            // Any other login failure releases the seat as well.
+            uchwyt.Dispose();
+            throw;
+        }
 
         // A plain false from login also leaves an open session on a seat licence, so it is
         // released the same way.

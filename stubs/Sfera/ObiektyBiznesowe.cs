@@ -13,9 +13,10 @@ public interface IObiektBiznesowy
 }
 
 /// <summary>Kopia encji z bazy (albo nowa encja) do edycji; trafia do pliku dopiero przy Zapisz.</summary>
-public sealed class ObiektBiznesowy<T> : IObiektBiznesowy where T : class
+public sealed class ObiektBiznesowy<T> : IObiektBiznesowy, IDisposable where T : class
 {
     readonly Baza baza;
+    bool zamkniety;
 
     internal ObiektBiznesowy(Baza baza, T dane) => (this.baza, Dane) = (baza, dane);
 
@@ -27,6 +28,7 @@ public sealed class ObiektBiznesowy<T> : IObiektBiznesowy where T : class
 
     public bool Zapisz()
     {
+        ObjectDisposedException.ThrowIf(zamkniety, this);
         if (!MoznaZapisac)
         {
             return false;
@@ -35,6 +37,8 @@ public sealed class ObiektBiznesowy<T> : IObiektBiznesowy where T : class
         baza.Zapisz(Dane);
         return true;
     }
+
+    public void Dispose() => zamkniety = true;
 }
 
 /// <summary>Błędy jednej encji: jej własne i błędy pól (klucz: błąd, elementy: nazwy pól).</summary>
