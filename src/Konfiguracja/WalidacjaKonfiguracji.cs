@@ -20,32 +20,31 @@ public static class WalidacjaKonfiguracji
     public static List<UwagaKonfiguracji> Sprawdz(KonfiguracjaAutomatu k, bool zapis = true)
     {
         var uwagi = new List<UwagaKonfiguracji>();
-        // blad: a gap that only blocks a run; pusto: a contradiction that blocks a save.
-        void blad(string t) => uwagi.Add(new UwagaKonfiguracji(t, false));
-        void pusto(string t) => uwagi.Add(new UwagaKonfiguracji(t, true));
+        void brak(string t) => uwagi.Add(new UwagaKonfiguracji(t, false));
+        void sprzecznosc(string t) => uwagi.Add(new UwagaKonfiguracji(t, true));
 
-        if (k.StatusZrodlowyId == 0) { blad("status źródłowy"); }
-        if (k.StatusBrakPowiazaniaId == 0 && k.UzywaCech) { blad("status „Brak powiązania”"); }
+        if (k.StatusZrodlowyId == 0) { brak("status źródłowy"); }
+        if (k.StatusBrakPowiazaniaId == 0 && k.UzywaCech) { brak("status „Brak powiązania”"); }
         if (k.StatusBezCechId == 0)
         {
             // The label depends on the mode. Outside the feature-only mode, this status also
             // catches orders that have no mapped shipping method.
-            blad(k.Tryb == TrybPrzydzialu.Cechy
+            brak(k.Tryb == TrybPrzydzialu.Cechy
                 ? "status „Bez cech”"
                 : "status „Bez dopasowania” (bez cech i bez sposobu wysyłki z mapowania)");
         }
-        if (k.StatusWielosztukiId == 0 && k.UzywaCech) { blad("status „Wielosztuki”"); }
+        if (k.StatusWielosztukiId == 0 && k.UzywaCech) { brak("status „Wielosztuki”"); }
         // When checking before running (zapis false), a missing marker feature is not reported at
         // all.
-        if (k.CechaZnacznikId == 0 && zapis) { blad("cecha-znacznik zamówienia"); }
-        if (k.UzywaCech && k.Mapowanie.Count == 0) { blad("mapowanie cech"); }
-        if (k.UzywaWysylki && k.MapowanieWysylki.Count == 0) { blad("mapowanie sposobów wysyłki"); }
+        if (k.CechaZnacznikId == 0 && zapis) { brak("cecha-znacznik zamówienia"); }
+        if (k.UzywaCech && k.Mapowanie.Count == 0) { brak("mapowanie cech"); }
+        if (k.UzywaWysylki && k.MapowanieWysylki.Count == 0) { brak("mapowanie sposobów wysyłki"); }
         // An entry with no methods or no status is reported as missing for running, not as a save
         // error, so a half-filled entry can still be saved.
         foreach (var w in k.MapowanieWysylki
             .Where(w => w.MetodyId.Count == 0 || w.StatusId == 0))
         {
-            blad($"mapowanie wysyłki do statusu „{w.StatusNazwa}” nie ma żadnej metody dostawy albo statusu");
+            brak($"mapowanie wysyłki do statusu „{w.StatusNazwa}” nie ma żadnej metody dostawy albo statusu");
         }
 
         // Status źródłowy jako cel w tej samej konfiguracji — zamówienia krążyłyby w pętli.
@@ -67,16 +66,16 @@ public static class WalidacjaKonfiguracji
                 // source status is set.
                 if (statusId == k.StatusZrodlowyId)
                 {
-                    pusto($"status źródłowy {nazwa} jest jednocześnie statusem {etykieta} — zamówienia krążyłyby w pętli");
+                    sprzecznosc($"status źródłowy {nazwa} jest jednocześnie statusem {etykieta} — zamówienia krążyłyby w pętli");
                 }
             }
             foreach (var m in k.Mapowanie.Where(m => m.StatusId == k.StatusZrodlowyId))
             {
-                pusto($"status źródłowy {nazwa} jest statusem docelowym cechy „{m.CechaNazwa}” — zamówienia krążyłyby w pętli");
+                sprzecznosc($"status źródłowy {nazwa} jest statusem docelowym cechy „{m.CechaNazwa}” — zamówienia krążyłyby w pętli");
             }
             foreach (var w in k.MapowanieWysylki.Where(w => w.StatusId == k.StatusZrodlowyId))
             {
-                pusto($"status źródłowy {nazwa} jest statusem docelowym sposobów wysyłki ({w.MetodyOpis}) — zamówienia krążyłyby w pętli");
+                sprzecznosc($"status źródłowy {nazwa} jest statusem docelowym sposobów wysyłki ({w.MetodyOpis}) — zamówienia krążyłyby w pętli");
             }
         }
 
@@ -88,11 +87,11 @@ public static class WalidacjaKonfiguracji
             .GroupBy(x => x.Id, StringComparer.Ordinal)
             .Where(g => g.Count() > 1))
         {
-            pusto($"sposób wysyłki „{grupa.First().Nazwa}” występuje w mapowaniu więcej niż raz");
+            sprzecznosc($"sposób wysyłki „{grupa.First().Nazwa}” występuje w mapowaniu więcej niż raz");
         }
         foreach (var grupa in k.Mapowanie.GroupBy(m => m.CechaId).Where(g => g.Count() > 1))
         {
-            pusto($"cecha „{grupa.First().CechaNazwa}” (Id {grupa.Key}) występuje w mapowaniu więcej niż raz");
+            sprzecznosc($"cecha „{grupa.First().CechaNazwa}” (Id {grupa.Key}) występuje w mapowaniu więcej niż raz");
         }
 
         return uwagi;
@@ -109,15 +108,15 @@ public static class WalidacjaKonfiguracji
     public static string Opis(IReadOnlyCollection<UwagaKonfiguracji> uwagi)
     {
         var czesci = new List<string>();
-        var zblad = uwagi.Where(u => u.Blad).Select(u => u.Tekst).ToList();
-        var zbrakuje = uwagi.Where(u => !u.Blad).Select(u => u.Tekst).ToList();
-        if (zblad.Count > 0)
+        var bledy = uwagi.Where(u => u.Blad).Select(u => u.Tekst).ToList();
+        var braki = uwagi.Where(u => !u.Blad).Select(u => u.Tekst).ToList();
+        if (bledy.Count > 0)
         {
-            czesci.Add("Popraw: " + string.Join("; ", zblad) + ".");
+            czesci.Add("Popraw: " + string.Join("; ", bledy) + ".");
         }
-        if (zbrakuje.Count > 0)
+        if (braki.Count > 0)
         {
-            czesci.Add("Do uruchomienia brakuje: " + string.Join(", ", zbrakuje) + ".");
+            czesci.Add("Do uruchomienia brakuje: " + string.Join(", ", braki) + ".");
         }
         // With no notes, the result is an empty string.
         return string.Join(" ", czesci);

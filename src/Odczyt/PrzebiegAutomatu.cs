@@ -69,7 +69,7 @@ public static class PrzebiegAutomatu
         }
 
         Mutex? blokada = null;
-        var na_wlasnosci = false;
+        var naWlasnosci = false;
         try
         {
             // Blokada miedzy procesami: dwa niezalezne procesy nie moga rownolegle
@@ -79,15 +79,15 @@ public static class PrzebiegAutomatu
                 blokada = BlokadaGlobalna.Utworz(NazwaBlokady, false, out _);
                 // WaitOne(0) does not wait. If another process holds the lock, this run is
                 // skipped, not queued.
-                na_wlasnosci = blokada.WaitOne(0);
+                naWlasnosci = blokada.WaitOne(0);
             }
             catch (AbandonedMutexException)
             {
                 // WaitOne reports an abandoned mutex by throwing, yet ownership still passes to
                 // this thread, so the finally block must release it.
-                na_wlasnosci = true; // poprzedni wlasciciel porzucil blokade - przejmujemy ja
+                naWlasnosci = true; // poprzedni wlasciciel porzucil blokade - przejmujemy ja
             }
-            if (!na_wlasnosci)
+            if (!naWlasnosci)
             {
                 wynik.Stan = "Pominiety";
                 wynik.Komunikat = "Inny przebieg (w innej sesji) jest w toku.";
@@ -155,7 +155,7 @@ public static class PrzebiegAutomatu
         {
             // The mutex is released only when this thread owns it, while Dispose always runs. The
             // ApplicationException that ReleaseMutex throws for a non-owner is ignored.
-            if (na_wlasnosci)
+            if (naWlasnosci)
             {
                 try { blokada?.ReleaseMutex(); } catch (ApplicationException) { }
             }

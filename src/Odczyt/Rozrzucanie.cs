@@ -103,7 +103,7 @@ public static class Rozrzucanie
                 continue;
             }
 
-            var del = Stopwatch.StartNew();
+            var stoperZapisu = Stopwatch.StartNew();
             // The status change and the marker are saved together by the single Zapisz below.
             z.Dane.Status = statusDocelowy;
             if (oznaczyc)
@@ -122,7 +122,7 @@ public static class Rozrzucanie
                 bledy++;
             }
 
-            Dziennik.Info($"  czas zapisu przez Sfere: {del.Elapsed.TotalMilliseconds:0} ms");
+            Dziennik.Info($"  czas zapisu przez Sfere: {stoperZapisu.Elapsed.TotalMilliseconds:0} ms");
         }
 
         // Skipped orders are not counted as evaluated. Example: 10 ids with 3 marked gives 7.
@@ -226,23 +226,23 @@ public static class Rozrzucanie
             case TrybPrzydzialu.Cechy:
                 return OcenCechy(z, k, mapa);
             case TrybPrzydzialu.Wysylka:
-                var (wOddane, opisWysylki) = OcenWysylke(z, mapaWysylki);
+                var (samaWysylka, opisSamejWysylki) = OcenWysylke(z, mapaWysylki);
                 // In shipping-only mode, a missing or unmapped shipping method falls back to the
                 // "Bez cech" status.
-                return wOddane ?? (Wynik.BezCech, k.StatusBezCechId, opisWysylki);
+                return samaWysylka ?? (Wynik.BezCech, k.StatusBezCechId, opisSamejWysylki);
             default:
-                var (wOddany, opisWysylki2) = OcenWysylke(z, mapaWysylki);
+                var (wysylka, opisWysylki) = OcenWysylke(z, mapaWysylki);
                 if (k.Kolejnosc == KolejnoscWarunkow.WysylkaPotemCechy)
                 {
                     // Shipping first: a mapped method decides alone. Otherwise the feature result
                     // is used, with the shipping note prepended to its description.
-                    if (wOddany != null)
+                    if (wysylka != null)
                     {
-                        return wOddany.Value;
+                        return wysylka.Value;
                     }
 
                     var (wCechy, docelCechy, rozCechy) = OcenCechy(z, k, mapa);
-                    return (wCechy, docelCechy, opisWysylki2 + "; " + rozCechy);
+                    return (wCechy, docelCechy, opisWysylki + "; " + rozCechy);
                 }
 
                 // Features are checked first and a single mapped feature always wins. A shipping
@@ -254,12 +254,12 @@ public static class Rozrzucanie
                     return (wynikCechy, docelowyCechy, rozpCechy);
                 }
 
-                if (wOddany != null && wynikCechy != Wynik.BrakPowiazania)
+                if (wysylka != null && wynikCechy != Wynik.BrakPowiazania)
                 {
-                    return (wOddany.Value.wynik, wOddany.Value.docelowyId, $"cechy: {wynikCechy} ({rozpCechy}); {wOddany.Value.rozpoznane}");
+                    return (wysylka.Value.wynik, wysylka.Value.docelowyId, $"cechy: {wynikCechy} ({rozpCechy}); {wysylka.Value.rozpoznane}");
                 }
 
-                return (wynikCechy, docelowyCechy, rozpCechy + "; " + opisWysylki2);
+                return (wynikCechy, docelowyCechy, rozpCechy + "; " + opisWysylki);
         }
     }
 

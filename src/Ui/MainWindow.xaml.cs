@@ -345,8 +345,8 @@ public partial class MainWindow : Window
     {
         // The Downloads folder under the user profile is proposed when it exists, otherwise the
         // desktop.
-        var pulpit = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-        var pobrania = Path.Combine(pulpit, "Downloads");
+        var profil = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+        var pobrania = Path.Combine(profil, "Downloads");
         var dialog = new Microsoft.Win32.SaveFileDialog
         {
             Title = "Zapisz pakiet diagnostyczny",
