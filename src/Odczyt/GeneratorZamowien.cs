@@ -188,7 +188,7 @@ public static class GeneratorZamowien
             dane.Nabywca = podmiot.Historia.First();
             dane.AdresNabywcy = ((Adres)podmiot.AdresPodstawowy).Historia.First();
             dane.DataZakupu = DateTime.Now;
-            dane.Rodzaj = (byte)0;
+            dane.Rodzaj = 0;
             dane.Synchronizuj = false;
 
             // Item numbers restart at 1 for each order.
@@ -262,12 +262,12 @@ public static class GeneratorZamowien
         {
             foreach (var et in blad.Errors)
             {
-                Dziennik.Blad($"  blad encji: {((object)et).GetType().Name}: {et}");
+                Dziennik.Blad($"  blad encji: {et.GetType().Name}: {et}");
             }
 
             foreach (var me in blad.MemberErrors)
             {
-                Dziennik.Blad($"  blad pola [{string.Join(", ", me)}]: {((object)me.Key).GetType().Name}: {me.Key}");
+                Dziennik.Blad($"  blad pola [{string.Join(", ", me)}]: {me.Key.GetType().Name}: {me.Key}");
             }
         }
     }
